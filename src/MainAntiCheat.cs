@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -17,7 +19,7 @@ public class MainAntiCheat
     private static Thread captureBlockerThread;
     private static bool isRunning = true;
     /// <summary>
-    /// Guards only the detection count and time in EmergencyShutdown.
+    /// Guards the detection count and time in EmergencyShutdown, and the log writes.
     /// </summary>
     private static readonly object lockObject = new object();
 
@@ -166,7 +168,7 @@ public class MainAntiCheat
     private static void StartProcessWatchdog()
     {
         Thread watchdogThread = new Thread(ProcessWatchdogLoop);
-        watchdogThread.IsBackground = true;
+        watchdogThread.IsBackground = false;
         watchdogThread.Start();
     }
 
@@ -815,9 +817,25 @@ public class MainAntiCheat
         }
     }
     
+    /// <summary>
+    /// Hashes the IL bodies of this class's methods as loaded, in reflection order. The PE code
+    /// section can't be read under Mono, where Marshal.GetHINSTANCE gives -1.
+    /// </summary>
     private static byte[] GetCodeSectionHash()
     {
-        return new byte[0];
+        using (SHA256 sha = SHA256.Create())
+        {
+            foreach (MethodInfo method in typeof(MainAntiCheat).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly))
+            {
+                // DllImport methods have no body.
+                MethodBody body = method.GetMethodBody();
+                if (body == null) continue;
+                byte[] il = body.GetILAsByteArray();
+                sha.TransformBlock(il, 0, il.Length, null, 0);
+            }
+            sha.TransformFinalBlock(new byte[0], 0, 0);
+            return sha.Hash;
+        }
     }
 
     // 🛡️ PROTEÇÃO DE TELA
@@ -906,8 +924,8 @@ public class MainAntiCheat
         // This field is not volatile, so loops may take until their next sleep to see the change.
         isRunning = false;
         // Joins wait at most 2 s each. The window, debugger, screen and watchdog threads are not
-        // stored, so they are not joined. All threads are background threads and end with the
-        // process.
+        // stored, so they are not joined. The monitors are background threads and end with the
+        // process; the watchdog is a foreground thread that ends on its next pass.
         if (monitorThread != null && monitorThread.IsAlive) monitorThread.Join(2000);
         if (behaviorThread != null && behaviorThread.IsAlive) behaviorThread.Join(2000);
         if (memoryThread != null && memoryThread.IsAlive) memoryThread.Join(2000);
@@ -926,11 +944,13 @@ public class MainAntiCheat
             // The log file is placed in the current directory, not beside the executable. It
             // changes if the working directory changes.
             string logFile = System.IO.Path.Combine(Environment.CurrentDirectory, "anti-cheat.log");
-            // Several threads append at once without a lock. A concurrent write that fails is
-            // silently dropped by the catch.
-            System.IO.File.AppendAllText(logFile, logEntry + Environment.NewLine);
-            OutputDebugString("[MyAntiCheat] " + message);
-            Console.WriteLine(logEntry);
+            // Several threads log at once, so the writes are made under the lock.
+            lock (lockObject)
+            {
+                System.IO.File.AppendAllText(logFile, logEntry + Environment.NewLine);
+                OutputDebugString("[MyAntiCheat] " + message);
+                Console.WriteLine(logEntry);
+            }
         }
         catch { }
     }
