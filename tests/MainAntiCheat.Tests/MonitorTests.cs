@@ -94,8 +94,14 @@ public class WindowTests
 
     private static void OpenWindow(AntiCheatRun run, string title)
     {
-        run.Start("xmessage", "-title \"" + title + "\" hi");
-        Assert.True(AntiCheatRun.WaitFor(WindowTree, "\"" + title + "\"", 10));
+        // Xvfb resets when its last client leaves, and an xmessage that connects meanwhile exits at
+        // once: it is started again, a few times at most.
+        Process window = null;
+        for (int attempt = 0; attempt < 5 && (window == null || window.WaitForExit(1000)); attempt++)
+        {
+            window = run.Start("xmessage", "-title \"" + title + "\" hi");
+        }
+        Assert.True(AntiCheatRun.WaitFor(WindowTree, "\"" + title + "\"", 10), WindowTree());
     }
 
     [Fact]
