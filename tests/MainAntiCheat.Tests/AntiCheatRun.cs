@@ -42,7 +42,6 @@ public sealed class AntiCheatRun : IDisposable
         Process process = new Process();
         process.StartInfo = info;
         process.OutputDataReceived += (sender, e) => { lock (Console) Console.AppendLine(e.Data); };
-        process.ErrorDataReceived += (sender, e) => { };
         process.Start();
         started.Add(process);
         process.BeginOutputReadLine();
