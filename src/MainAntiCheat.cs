@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -71,7 +72,7 @@ public class MainAntiCheat
 
     private static readonly string[] BlacklistedModules = new string[] {
         "cehook", "speedhack", "mhyprot", "kmbox", "kdmapper", "drvmap",
-        "dbk", "dbg", "scyllahide", "sharpmon"
+        "dbk", "x64dbg", "x32dbg", "scyllahide", "sharpmon"
     };
 
     // 🔑 PARÂMETROS DE CONTROLE
@@ -447,7 +448,7 @@ public class MainAntiCheat
                 
                 // If the main module can't be read, typically for protected or higher-privilege
                 // processes, the process is skipped without being checked.
-                try { processPath = proc.MainModule.FileName.ToLower(); }
+                try { processPath = System.IO.Path.GetFileName(proc.MainModule.FileName).ToLower(); }
                 catch { continue; }
                 
                 // Verificar se é processo do Windows
@@ -476,8 +477,8 @@ public class MainAntiCheat
                 {
                     foreach (string blacklisted in BlacklistedProcesses)
                     {
-                        // The path is searched as well as the name. A blacklisted word anywhere in
-                        // the file path, such as a "win32" folder, counts as a hit.
+                        // The executable's file name is searched as well as the process name. Its
+                        // folders are not, so a "win32" folder is no hit.
                         if (processName.Contains(blacklisted) || processPath.Contains(blacklisted))
                         {
                             string alert = "🚫 PROCESSO DE CHEAT DETECTADO: " + proc.ProcessName + " (PID: " + proc.Id + ")";
@@ -492,6 +493,7 @@ public class MainAntiCheat
                 }
             }
             catch { }
+            finally { proc.Dispose(); }
         }
     }
 
@@ -500,8 +502,7 @@ public class MainAntiCheat
         try
         {
             Process current = Process.GetCurrentProcess();
-            // Only modules loaded in this process are checked. Matching is by substring, so "dbg"
-            // hits any module whose name contains it, for example "dbghelp.dll".
+            // Only modules loaded in this process are checked, by substring of the module name.
             foreach (ProcessModule module in current.Modules)
             {
                 string moduleName = module.ModuleName.ToLower();
@@ -581,9 +582,8 @@ public class MainAntiCheat
         // Verificar se janela é suspeita
         foreach (string suspiciousWindow in BlacklistedWindows)
         {
-            // Matching is by substring on the lowercased title, so "bot" also matches any title
-            // that contains those three letters.
-            if (windowText.Contains(suspiciousWindow))
+            // Matching is by whole words on the lowercased title, so "bot" does not match "robot".
+            if (Regex.IsMatch(windowText, "\\b" + Regex.Escape(suspiciousWindow) + "\\b"))
             {
                 string alert = "🪟 JANELA SUSPEITA DETECTADA: " + sb.ToString();
                 Log(alert);
@@ -671,13 +671,11 @@ public class MainAntiCheat
     
     private static void CheckTimingAnalysis()
     {
-        // DateTime.Now can jump when the clock is adjusted. A forward jump during the loop reads
-        // as slow execution.
-        long start = DateTime.Now.Ticks;
+        // A Stopwatch is used, not the clock, so a clock adjustment does not read as slow execution.
+        Stopwatch watch = Stopwatch.StartNew();
         int sum = 0;
         for (int i = 0; i < 100000; i++) { sum += i; }
-        long end = DateTime.Now.Ticks;
-        long timeDiff = end - start;
+        long timeDiff = watch.Elapsed.Ticks;
         // A tick is 100 ns, so 5,000,000 ticks is 0.5 s. That is far more than a 100,000-step add
         // loop should take unless execution is paused or stepped.
         if (timeDiff > 5000000)
@@ -856,8 +854,15 @@ public class MainAntiCheat
                         // Affinity 1 makes the window appear black in screen captures. It is
                         // reapplied every second because the main window handle can change or be
                         // recreated.
-                        SetWindowDisplayAffinity(gameWindowHandle, 1); // WDA_MONITOR
-                        Log("🛡️ Proteção de tela aplicada na janela do jogo");
+                        // It fails for a window that another process owns.
+                        if (SetWindowDisplayAffinity(gameWindowHandle, 1)) // WDA_MONITOR
+                        {
+                            Log("🛡️ Proteção de tela aplicada na janela do jogo");
+                        }
+                        else
+                        {
+                            Log("❌ Falha ao aplicar proteção de tela na janela do jogo");
+                        }
                     }
                 }
                 catch { }

@@ -62,11 +62,12 @@ public sealed class AntiCheatRun : IDisposable
     }
 
     /// <summary>
-    /// Starts a copy of /bin/sleep under the given process name.
+    /// Starts a copy of /bin/sleep under the given process name, which may start with a folder.
     /// </summary>
     public Process StartNamed(string name)
     {
         string path = Path.Combine(Folder, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.Copy("/bin/sleep", path);
         return Start(path, "600");
     }

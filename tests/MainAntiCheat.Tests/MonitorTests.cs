@@ -52,15 +52,17 @@ public class CheatProcessTests
         }
     }
 
-    [Fact]
-    public void RecorderIsAllowed()
+    [Theory]
+    [InlineData("obs-cheatengine", "Software de gravação permitido detectado: obs-cheatengine")]
+    [InlineData("win32/notes", "Iniciando monitoramento de processos...")]
+    public void HarmlessProcessIsAllowed(string name, string logged)
     {
         using (AntiCheatRun run = new AntiCheatRun())
         {
-            run.StartNamed("obs-cheatengine");
+            run.StartNamed(name);
             run.StartProgram();
-            Assert.True(run.WaitForLog("Software de gravação permitido detectado: obs-cheatengine"), run.Log);
-            Assert.False(run.Program.WaitForExit(2000));
+            Assert.True(run.WaitForLog(logged), run.Log);
+            Assert.False(run.Program.WaitForExit(3000));
             Assert.DoesNotContain("PROCESSO DE CHEAT DETECTADO", run.Log);
         }
     }
@@ -78,6 +80,20 @@ public class ModuleTests
             run.StartProgram("mono", null, module);
             Assert.True(run.WaitForLog("MÓDULO SUSPEITO DETECTADO: libspeedhack.so"), run.Log);
             Assert.True(run.Program.WaitForExit(10000));
+        }
+    }
+
+    [Fact]
+    public void DebugHelperModuleIsAllowed()
+    {
+        using (AntiCheatRun run = new AntiCheatRun())
+        {
+            string module = Path.Combine(run.Folder, "dbghelp.dll");
+            File.Copy(Path.Combine(AntiCheatRun.BuildFolder, "libkernel32.so"), module);
+            run.StartProgram("mono", null, module);
+            Assert.True(run.WaitForLog("Iniciando monitoramento de processos..."), run.Log);
+            Assert.False(run.Program.WaitForExit(3000));
+            Assert.DoesNotContain("MÓDULO SUSPEITO DETECTADO", run.Log);
         }
     }
 }
@@ -117,12 +133,14 @@ public class WindowTests
         }
     }
 
-    [Fact]
-    public void WhitelistedTitleIsIgnored()
+    [Theory]
+    [InlineData("Cheat Launcher")]
+    [InlineData("Robot Simulator")]
+    public void HarmlessTitleIsIgnored(string title)
     {
         using (AntiCheatRun run = new AntiCheatRun())
         {
-            OpenWindow(run, "Cheat Launcher");
+            OpenWindow(run, title);
             run.StartProgram();
             Assert.True(run.WaitForLog("Iniciando monitoramento de janelas..."), run.Log);
             Assert.False(run.WaitForLog("JANELA SUSPEITA DETECTADA", 9), run.Log);
