@@ -444,11 +444,11 @@ public class MainAntiCheat
             try
             {
                 string processName = proc.ProcessName.ToLower();
-                string processPath = "";
+                string processFileName = "";
                 
                 // If the main module can't be read, typically for protected or higher-privilege
                 // processes, the process is skipped without being checked.
-                try { processPath = System.IO.Path.GetFileName(proc.MainModule.FileName).ToLower(); }
+                try { processFileName = System.IO.Path.GetFileName(proc.MainModule.FileName).ToLower(); }
                 catch { continue; }
                 
                 // Verificar se é processo do Windows
@@ -479,7 +479,7 @@ public class MainAntiCheat
                     {
                         // The executable's file name is searched as well as the process name. Its
                         // folders are not, so a "win32" folder is no hit.
-                        if (processName.Contains(blacklisted) || processPath.Contains(blacklisted))
+                        if (processName.Contains(blacklisted) || processFileName.Contains(blacklisted))
                         {
                             string alert = "🚫 PROCESSO DE CHEAT DETECTADO: " + proc.ProcessName + " (PID: " + proc.Id + ")";
                             Log(alert);
@@ -775,8 +775,8 @@ public class MainAntiCheat
     private static void CheckTimingPatterns()
     {
         Random rnd = new Random();
-        int dummy = rnd.Next(1, 1000);
-        if (dummy == 777)
+        int roll = rnd.Next(1, 1000);
+        if (roll == 777)
         {
             Log("🎯 Verificação de padrões de timing executada");
         }
