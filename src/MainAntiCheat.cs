@@ -540,7 +540,7 @@ public class MainAntiCheat
     private static bool EnumWindowsCallback(IntPtr hWnd, IntPtr lParam)
     {
         StringBuilder sb = new StringBuilder(256);
-        GetWindowText(hWnd, sb, 256);
+        GetWindowText(hWnd, sb, sb.Capacity);
         string windowText = sb.ToString().ToLower();
         
         // Window text is read before the visibility test, so hidden windows still cost a text
