@@ -146,7 +146,7 @@ public class MainAntiCheat
         }
     }
 
-    // 🆕 EVENT HANDLERS PARA DEBUG
+    // EVENT HANDLERS PARA DEBUG
     private static void OnProcessExit(object sender, EventArgs e)
     {
         Log("🔚 PROCESSO ENCERRADO - OnProcessExit");
@@ -165,7 +165,7 @@ public class MainAntiCheat
         Log("💥 IS TERMINATING: " + e.IsTerminating);
     }
 
-    // 🆕 WATCHDOG QUE MANTÉM O PROCESSO VIVO
+    // WATCHDOG QUE MANTÉM O PROCESSO VIVO
     private static void StartProcessWatchdog()
     {
         Thread watchdogThread = new Thread(ProcessWatchdogLoop);
