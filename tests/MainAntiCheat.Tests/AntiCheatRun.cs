@@ -72,6 +72,17 @@ public sealed class AntiCheatRun : IDisposable
         return Start(path, "600");
     }
 
+    /// <summary>
+    /// Starts MainAntiCheat.exe with a copy of libkernel32.so, under the given file name, loaded
+    /// into it by LD_PRELOAD.
+    /// </summary>
+    public Process StartProgramWithModule(string name)
+    {
+        string module = Path.Combine(Folder, name);
+        File.Copy(Path.Combine(BuildFolder, "libkernel32.so"), module);
+        return StartProgram("mono", null, module);
+    }
+
     public string Log
     {
         get

@@ -75,9 +75,7 @@ public class ModuleTests
     {
         using (AntiCheatRun run = new AntiCheatRun())
         {
-            string module = Path.Combine(run.Folder, "libspeedhack.so");
-            File.Copy(Path.Combine(AntiCheatRun.BuildFolder, "libkernel32.so"), module);
-            run.StartProgram("mono", null, module);
+            run.StartProgramWithModule("libspeedhack.so");
             Assert.True(run.WaitForLog("MÓDULO SUSPEITO DETECTADO: libspeedhack.so"), run.Log);
             Assert.True(run.Program.WaitForExit(10000));
         }
@@ -88,9 +86,7 @@ public class ModuleTests
     {
         using (AntiCheatRun run = new AntiCheatRun())
         {
-            string module = Path.Combine(run.Folder, "dbghelp.dll");
-            File.Copy(Path.Combine(AntiCheatRun.BuildFolder, "libkernel32.so"), module);
-            run.StartProgram("mono", null, module);
+            run.StartProgramWithModule("dbghelp.dll");
             Assert.True(run.WaitForLog("Iniciando monitoramento de processos..."), run.Log);
             Assert.False(run.Program.WaitForExit(3000));
             Assert.DoesNotContain("MÓDULO SUSPEITO DETECTADO", run.Log);
